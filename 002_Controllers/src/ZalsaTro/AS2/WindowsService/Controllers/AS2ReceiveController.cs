@@ -274,7 +274,7 @@ public class AS2ReceiveController : ControllerBase
                                         !cleanedMic.Equals("optional", StringComparison.OrdinalIgnoreCase))
                                     {
                                         var algo = new DetectedSignatureAlgo(cleanedMic, false);
-                                        if (algo.supportedSignatureAlgo != SupportedSignatureAlgo.unspecified)
+                                        if (algo.supportedSignatureAlgo != SupportedSignatureAlgo.NONE)
                                         {
                                             as2Request.SignedReceiptMicAlgo = algo;
                                             _logger.LogInformation("Using requested MIC algorithm: {Algo}", cleanedMic);

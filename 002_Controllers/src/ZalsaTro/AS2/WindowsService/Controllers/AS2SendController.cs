@@ -208,7 +208,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                 {
                     _logger.LogInformation("Signing message with {Algo}", signing.label);
                     string? micAlgorithm = null;
-                    payload = MIMEUtilities.Sign(payload, signingCert, signing, _logger, ref micAlgorithm);
+                    payload = MIMEUtilities.Sign(payload, signingCert, signing, _logger, out micAlgorithm);
                     contentType = micAlgorithm;
                 }
 
@@ -321,7 +321,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                                     try
                                     {
                                         var detectedAlgo = new DetectedSignatureAlgo(receivedAlgo, false);
-                                        if (detectedAlgo.supportedSignatureAlgo != SupportedSignatureAlgo.None)
+                                        if (detectedAlgo.supportedSignatureAlgo != SupportedSignatureAlgo.NONE)
                                         {
                                             var fallbackMic = Encryption.Hash(originalPayload, detectedAlgo.supportedSignatureAlgo);
                                             if (fallbackMic.Equals(receivedMic, StringComparison.OrdinalIgnoreCase))
