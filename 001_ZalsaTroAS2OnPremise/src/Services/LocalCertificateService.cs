@@ -6,6 +6,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
 {
     /// <summary>
     /// Certificate service that automatically loads certificates from LocalMachine store on startup
+    /// (the CurrentUser store outside Windows, where .NET opens no other LocalMachine stores)
     /// </summary>
     public class LocalCertificateService : ICertificateService
     {
@@ -13,6 +14,8 @@ namespace ZalsaTro.AS2.OnPremise.Services
         private readonly X509Certificate2Collection _publicCounterpartyCerts;
         private readonly ILogger<LocalCertificateService> _logger;
         private readonly List<string> _startupMessages = new();
+        private static readonly StoreLocation CertificateStoreLocation =
+            OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser;
         
         public LocalCertificateService(IConfiguration configuration, ILogger<LocalCertificateService> logger)
         {
@@ -107,7 +110,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
                 _logger.LogInformation("Searching for certificate by thumbprint: {Thumbprint}", cleanCertName);
                 
                 // Try TrustedPeople store first
-                using (X509Store store = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine))
+                using (X509Store store = new X509Store(StoreName.TrustedPeople, CertificateStoreLocation))
                 {
                     store.Open(OpenFlags.ReadOnly);
                     var foundCerts = store.Certificates.Find(X509FindType.FindByThumbprint, cleanCertName, false);
@@ -119,7 +122,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
                     store.Close();
                     
                     // Try AddressBook (Other People) store
-                    using (X509Store otherStore = new X509Store(StoreName.AddressBook, StoreLocation.LocalMachine))
+                    using (X509Store otherStore = new X509Store(StoreName.AddressBook, CertificateStoreLocation))
                     {
                         try
                         {
@@ -169,7 +172,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
         
         private X509Certificate2 LoadPrivateCertificate(string? thumbprint, string? friendlyName)
         {
-            using (X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            using (X509Store store = new X509Store(StoreName.My, CertificateStoreLocation))
             {
                 store.Open(OpenFlags.IncludeArchived);
                 
@@ -183,7 +186,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
                     var certCollection = store.Certificates.Find(X509FindType.FindByThumbprint, cleanThumbprint, false);
                     if (certCollection.Count == 0)
                     {
-                        throw new InvalidOperationException($"Certificate with thumbprint '{cleanThumbprint}' not found in LocalMachine\\My store");
+                        throw new InvalidOperationException($"Certificate with thumbprint '{cleanThumbprint}' not found in {CertificateStoreLocation}\\My store");
                     }
                     foundCert = certCollection[0];
                 }
@@ -200,7 +203,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
                     }
                     if (foundCert == null)
                     {
-                        throw new InvalidOperationException($"Certificate with friendly name '{friendlyName}' not found in LocalMachine\\My store");
+                        throw new InvalidOperationException($"Certificate with friendly name '{friendlyName}' not found in {CertificateStoreLocation}\\My store");
                     }
                 }
                 else
@@ -250,7 +253,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
         {
             var publicCerts = new X509Certificate2Collection();
             
-            using (X509Store store = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine))
+            using (X509Store store = new X509Store(StoreName.TrustedPeople, CertificateStoreLocation))
             {
                 store.Open(OpenFlags.ReadOnly);
                 
@@ -270,7 +273,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
             }
             
             // Also check AddressBook store for additional trusted partner certificates
-            using (X509Store addressBookStore = new X509Store(StoreName.AddressBook, StoreLocation.LocalMachine))
+            using (X509Store addressBookStore = new X509Store(StoreName.AddressBook, CertificateStoreLocation))
             {
                 try
                 {
