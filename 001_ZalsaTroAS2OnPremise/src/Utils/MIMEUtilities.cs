@@ -494,7 +494,7 @@ namespace ZalsaTro.AS2.OnPremise.Utils
         /// <summary>
         /// Check if data contains MIME headers by looking for "Content-Type:"
         /// </summary>
-        private static bool ContainsMimeHeaders(byte[] data)
+        public static bool ContainsMimeHeaders(byte[] data)
         {
             // Inputs under 20 bytes never count. Only the first 200 bytes are decoded, and a
             // multi-byte character cut at that point becomes a replacement character rather than

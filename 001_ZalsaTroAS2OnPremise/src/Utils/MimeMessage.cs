@@ -82,7 +82,10 @@ namespace ZalsaTro.AS2.OnPremise.Utils
         /// </summary>
         public string? SignatureAlgo => MIMEUtilities.GetValueFromContentType(ContentType, "MICALG");
 
-        private static MimeMessage FromEntity(byte[] entity, ILogger log, X509Certificate2Collection? certificates)
+        /// <summary>
+        /// Parses a whole entity: its header block, a blank line, then its body.
+        /// </summary>
+        public static MimeMessage FromEntity(byte[] entity, ILogger log, X509Certificate2Collection? certificates)
         {
             var message = new MimeMessage(MIMEUtilities.GetHeaderBytes(entity) ?? Array.Empty<byte>(), MIMEUtilities.GetBodyBytes(entity) ?? entity, log, certificates);
             message.MimeMessageBytes = entity;

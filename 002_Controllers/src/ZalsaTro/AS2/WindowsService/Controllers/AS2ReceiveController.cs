@@ -134,6 +134,7 @@ public class AS2ReceiveController : ControllerBase
 
             // Check for signed data
             bool signatureValid = false;
+            CryptoSignerInfoCollection? signerInfos = null;
             DetectedSignatureAlgo? signatureAlgo = null;
             byte[]? signatureBase = null;
 
@@ -151,7 +152,7 @@ public class AS2ReceiveController : ControllerBase
 
                     // Extract signature from signature part
                     var signatureBytes = MIMEUtilities.GetSignatureBytes(signaturePart, _logger);
-                    var signerInfos = Encryption.CheckSignature(receiverCertificateCollection, signatureBytes, dataPart.MimeMessageBytes);
+                    signerInfos = Encryption.CheckSignature(receiverCertificateCollection, signatureBytes, dataPart.MimeMessageBytes);
 
                     signatureValid = signerInfos != null;
                     if (signatureValid)
@@ -198,7 +199,7 @@ public class AS2ReceiveController : ControllerBase
 
                     // Extract signature from signature part
                     var signatureBytes = MIMEUtilities.GetSignatureBytes(signaturePart, _logger);
-                    var signerInfos = Encryption.CheckSignature(receiverCertificateCollection, signatureBytes, dataPart.MimeMessageBytes);
+                    signerInfos = Encryption.CheckSignature(receiverCertificateCollection, signatureBytes, dataPart.MimeMessageBytes);
 
                     signatureValid = signerInfos != null;
                     if (signatureValid)
@@ -213,6 +214,14 @@ public class AS2ReceiveController : ControllerBase
                     // Use the data part for further processing
                     mimeMessage = dataPart;
                 }
+            }
+
+            // The innermost body may still be the whole MIME entity that the sender built, as AS2Send
+            // posts it when it neither signs nor compresses: the payload and its file name are
+            // taken out of it
+            if (!mimeMessage.IsMultipart && MIMEUtilities.ContainsMimeHeaders(mimeMessage.ContentBytes))
+            {
+                mimeMessage = MimeMessage.FromEntity(mimeMessage.ContentBytes, _logger, null);
             }
 
             // Get final content
@@ -231,6 +240,7 @@ public class AS2ReceiveController : ControllerBase
                 IsSigned = as2Request.HttpSigned,
                 SignatureValid = signatureValid,
                 SignatureAlgo = signatureAlgo,
+                SignerInfoCollection = signerInfos,
                 SignatureBase = signatureBase ?? contentBytes,
                 ContentType = contentType,
                 Filename = filename,
