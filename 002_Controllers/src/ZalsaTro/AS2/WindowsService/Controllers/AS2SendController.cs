@@ -173,14 +173,10 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
 
                 var payload = MIMEUtilities.CreateMessage(contentType, "binary", $"attachment; filename=\"{fileName}\"", body);
 
-                // Calculate expected MIC on UNCOMPRESSED data (RFC 4130)
+                // The expected MIC is calculated once signed, over the same entity that was signed,
+                // which holds the compressed data when compression is on (RFC 5402, section 4)
                 var originalPayload = payload;
                 string? expectedMic = null;
-                if (signing != null)
-                {
-                    expectedMic = Encryption.Hash(originalPayload, signing.supportedSignatureAlgo);
-                    _logger.LogInformation("Expected MIC (calculated on uncompressed data): {MIC} ({Algo})", expectedMic, signing.label);
-                }
 
                 // Compression if requested
                 if (compressed)
@@ -210,6 +206,9 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                     string? micAlgorithm = null;
                     payload = MIMEUtilities.Sign(payload, signingCert, signing, _logger, out micAlgorithm);
                     contentType = micAlgorithm;
+                    originalPayload = new MimeMessage(Encoding.UTF8.GetBytes(micAlgorithm), payload, _logger).MessageParts[0].MimeMessageBytes;
+                    expectedMic = Encryption.Hash(originalPayload, signing.supportedSignatureAlgo);
+                    _logger.LogInformation("Expected MIC (calculated on the signed entity): {MIC} ({Algo})", expectedMic, signing.label);
                 }
 
                 // Encryption
@@ -219,7 +218,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                     
                     // Prepend Content-Type header inside encrypted data
                     // This allows the recipient to properly interpret the content after decryption
-                    var contentTypeHeader2 = Encoding.UTF8.GetBytes($"Content-Type: {contentType}\r\n");
+                    var contentTypeHeader2 = Encoding.UTF8.GetBytes($"Content-Type: {contentType}\r\n\r\n");
                     var dataToEncrypt = MIMEUtilities.ConcatBytes(contentTypeHeader2, payload);
                     
                     var algoOid = encryptionAlgorithmOid switch
@@ -291,7 +290,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                 {
                     _logger.LogInformation("MDN received");
 
-                    if (!string.IsNullOrEmpty(expectedMic))
+                    if (!string.IsNullOrEmpty(expectedMic) || signingMdn != null)
                     {
                         try
                         {
@@ -299,8 +298,16 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                             var rawContentBytes = Encoding.UTF8.GetBytes(content);
                             var mdnMessage = new MimeMessage(contentTypeBytes, rawContentBytes, _logger);
 
+                            // A signed MDN is checked against the partners' certificates, over its signed part
+                            if (mdnMessage.IsMultipart && mdnMessage.MessageParts.Count >= 2 && mdnMessage.MessageParts[1].IsSignature)
+                            {
+                                var mdnSignatureBytes = MIMEUtilities.GetSignatureBytes(mdnMessage.MessageParts[1], _logger);
+                                mDNSignatureValid = Encryption.CheckSignature(_certificateService.GetPublicCounterpartyCerts(), mdnSignatureBytes, mdnMessage.MessageParts[0].MimeMessageBytes) != null;
+                                _logger.LogInformation("MDN signature valid: {Valid}", mDNSignatureValid);
+                            }
+
                             var receivedMicValue = MIMEUtilities.GetValueFromHeader(mdnMessage.Content, "RECEIVED-CONTENT-MIC");
-                            if (!string.IsNullOrEmpty(receivedMicValue))
+                            if (!string.IsNullOrEmpty(receivedMicValue) && !string.IsNullOrEmpty(expectedMic))
                             {
                                 var parts = receivedMicValue.Split(',');
                                 var receivedMic = parts[0].Trim();
