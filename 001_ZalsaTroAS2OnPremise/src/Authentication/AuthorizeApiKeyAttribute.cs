@@ -23,9 +23,10 @@ namespace ZalsaTro.AS2.OnPremise.Authentication
 
             if (string.IsNullOrEmpty(apiKey))
             {
-                // Setting Result short-circuits the action, and the JSON error body is written to
-                // the response here.
-                context.Result = new UnauthorizedResult();
+                // Setting Result short-circuits the action, and the 401 status and the JSON error
+                // body are written to the response here.
+                context.Result = new EmptyResult();
+                context.HttpContext.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 context.HttpContext.Response.ContentType = "application/json";
                 await context.HttpContext.Response.WriteAsync(
                     System.Text.Json.JsonSerializer.Serialize(new { 
@@ -47,7 +48,8 @@ namespace ZalsaTro.AS2.OnPremise.Authentication
                 logger.LogWarning("Invalid API key attempt from {IpAddress}", 
                     context.HttpContext.Connection.RemoteIpAddress);
 
-                context.Result = new UnauthorizedResult();
+                context.Result = new EmptyResult();
+                context.HttpContext.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 context.HttpContext.Response.ContentType = "application/json";
                 await context.HttpContext.Response.WriteAsync(
                     System.Text.Json.JsonSerializer.Serialize(new { 
