@@ -12,11 +12,6 @@ namespace ZalsaTro.AS2.OnPremise.Utils
         public static int[] Locate(byte[] self, byte[] candidate)
         {
             var positions = new List<int>();
-            if (candidate.Length == 0)
-            {
-                return positions.ToArray();
-            }
-
             int start = 0;
             int found;
             while ((found = self.AsSpan(start).IndexOf(candidate)) != -1)
