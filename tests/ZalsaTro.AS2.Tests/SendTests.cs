@@ -69,13 +69,15 @@ public class SendTests(ServiceFixture service)
         return partner;
     }
 
+    // Unchanged, with the MIC in another algorithm than the signature's; the MIC changed; the
+    // MDN's text changed.
     [Theory]
-    [InlineData("sha1", "", "", "True", "True")]
+    [InlineData("sha1", "\0", "", "True", "True")]
     [InlineData("sha256", "Received-Content-MIC: ", "Received-Content-MIC: A", "False", "False")]
     [InlineData("sha256", "has been received", "has been rejected", "True", "False")]
     public async Task MdnMicAndSignatureAreChecked(string signMdn, string search, string replacement, string micValid, string signatureValid)
     {
-        await using var partner = await StartTamperingPartner(search == "" ? "\0" : search, replacement);
+        await using var partner = await StartTamperingPartner(search, replacement);
 
         using var response = await Send("UNB+UNOC:3+MDN'", ("X-API-Key", ServiceFixture.ApiKey), ("uri", partner.Urls.Single()),
             ("from", "PARTNER-A"), ("to", "PARTNER-B"), ("signingAlgorithm", "sha256"), ("signMdn", signMdn));
