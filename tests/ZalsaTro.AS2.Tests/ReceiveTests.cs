@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -54,11 +55,24 @@ public class ReceiveTests(ServiceFixture service)
         Assert.Equal(Convert.ToBase64String(Data), metadata.GetProperty("PayloadBase64").GetString());
     }
 
-    [Fact]
-    public async Task DataChangedAfterSigningIsReportedAsNotVerified()
+    [Theory]
+    [InlineData("data changed after signing")]
+    [InlineData("signed by a certificate that is not trusted")]
+    [InlineData("a trusted signature that holds other data")]
+    public async Task SignatureThatDoesNotCoverTheDataWithATrustedCertificateIsReportedAsNotVerified(string fault)
     {
         var messageId = Guid.NewGuid().ToString("N");
-        var tampered = Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(Sign(Entity, out var contentType)).Replace("RECEIVE", "RECEIVF"));
+        using var untrusted = ServiceFixture.CreateCertificate("CN=as2-untrusted");
+        var signed = Encoding.ASCII.GetString(MIMEUtilities.Sign(Entity, fault.Contains("not trusted") ? untrusted : service.Certificate,
+            new DetectedSignatureAlgo("sha-256"), NullLogger.Instance, out var contentType));
+        if (fault.Contains("other data"))
+        {
+            var attached = new SignedCms(new ContentInfo(Data), false);
+            attached.ComputeSignature(new CmsSigner(service.Certificate));
+            var start = signed.IndexOf("smime.p7s\r\n\r\n") + 13;
+            signed = signed[..start] + Convert.ToBase64String(attached.Encode()) + signed[signed.IndexOf("\r\n", start)..];
+        }
+        var tampered = Encoding.ASCII.GetBytes(fault.Contains("changed") ? signed.Replace("RECEIVE", "RECEIVF") : signed);
 
         using var response = await service.Client.SendAsync(As2Request(tampered, contentType, messageId));
 

@@ -217,21 +217,21 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
         /// <returns>True for valid signature, false for invalid or null signature</returns>
         public static bool CheckSignature(X509Certificate2 certificate, byte[] signatureBytes, byte[] signedBytes)
         {
-            // Besides certificates embedded in the signature, only this certificate is offered for
-            // verification.
+            // The signer must be this certificate, whether or not the signature embeds it.
             var signerCert = new X509Certificate2Collection(certificate);
             var signedContent = new ContentInfo(signedBytes);
 
             // try with detached = false first
             try
             {
-                // detached = false: Decode takes the content from the signature blob, so
-                // signedBytes plays no part in this attempt.
+                // detached = false: Decode takes the content from the signature blob, and
+                // CheckSigners then requires it to be signedBytes.
                 var signedCms1 = new SignedCms(signedContent, false);
                 signedCms1.Decode(signatureBytes);
                 // verifySignatureOnly = true checks the signature value only, not the certificate
-                // chain, validity dates or key usage.
+                // chain, validity dates or key usage; CheckSigners checks who signed.
                 signedCms1.CheckSignature(signerCert, true);
+                CheckSigners(signedCms1, signerCert, signedBytes);
                 return true;   // try success                
             }
 
@@ -245,6 +245,7 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
                     var signedCms1 = new SignedCms(signedContent, true);
                     signedCms1.Decode(signatureBytes);
                     signedCms1.CheckSignature(signerCert, true);
+                    CheckSigners(signedCms1, signerCert, signedBytes);
                     return true;   // try success    
                 }
                 catch (Exception)
@@ -270,6 +271,7 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
                 var signedCms1 = new SignedCms(signedContent, false);
                 signedCms1.Decode(signatureBytes);
                 signedCms1.CheckSignature(certificateCollection, true);
+                CheckSigners(signedCms1, certificateCollection, signedBytes);
                 return signedCms1.SignerInfos;   // try success                
             }
 
@@ -281,11 +283,33 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
                     var signedCms1 = new SignedCms(signedContent, true);
                     signedCms1.Decode(signatureBytes);
                     signedCms1.CheckSignature(certificateCollection, true);
+                    CheckSigners(signedCms1, certificateCollection, signedBytes);
                     return signedCms1.SignerInfos;  // try success    
                 }
                 catch (Exception)
                 {
                     return null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Throws unless the checked content is signedBytes and every signer is one of the given
+        /// certificates. A signer certificate that the signature does not embed was found among
+        /// them by CheckSignature.
+        /// </summary>
+        private static void CheckSigners(SignedCms signedCms, X509Certificate2Collection certificates, byte[] signedBytes)
+        {
+            if (!signedCms.ContentInfo.Content.AsSpan().SequenceEqual(signedBytes))
+            {
+                throw new CryptographicException("The signature covers other content than the message");
+            }
+
+            foreach (var signerInfo in signedCms.SignerInfos)
+            {
+                if (signerInfo.Certificate != null && certificates.Find(X509FindType.FindByThumbprint, signerInfo.Certificate.Thumbprint, false).Count == 0)
+                {
+                    throw new CryptographicException("The signer's certificate is not one of the trusted certificates: " + signerInfo.Certificate.Subject);
                 }
             }
         }
