@@ -90,6 +90,7 @@ public class SendTests(ServiceFixture service)
     [InlineData(null, HttpStatusCode.Unauthorized, "API key is required")]
     [InlineData("wrong-key", HttpStatusCode.Unauthorized, "Invalid API key")]
     [InlineData(ServiceFixture.DisabledApiKey, HttpStatusCode.Unauthorized, "Invalid API key")]
+    [InlineData(ServiceFixture.ExpiredApiKey, HttpStatusCode.Unauthorized, "Invalid API key")]
     [InlineData(ServiceFixture.ApiKey, HttpStatusCode.BadRequest, "Please commit AS2 payload as http body.")]
     public async Task ApiKeyFilterAdmitsOnlyAnEnabledKey(string? apiKey, HttpStatusCode status, string answer)
     {

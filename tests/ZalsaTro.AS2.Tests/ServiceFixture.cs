@@ -13,6 +13,7 @@ public sealed class ServiceFixture : IDisposable
 {
     public const string ApiKey = "test-api-key";
     public const string DisabledApiKey = "disabled-api-key";
+    public const string ExpiredApiKey = "expired-api-key";
 
     // Program.cs binds Kestrel to port 5000 on every interface.
     public const string ServiceUrl = "http://localhost:5000";
@@ -29,7 +30,9 @@ public sealed class ServiceFixture : IDisposable
             .UseSetting("AS2Configuration:LocalPrivateCertificateThumbprint", Certificate.Thumbprint)
             .UseSetting("Authentication:ApiKey", ApiKey)
             .UseSetting("Authentication:ApiKeys:0:Key", DisabledApiKey)
-            .UseSetting("Authentication:ApiKeys:0:Enabled", "false"));
+            .UseSetting("Authentication:ApiKeys:0:Enabled", "false")
+            .UseSetting("Authentication:ApiKeys:1:Key", ExpiredApiKey)
+            .UseSetting("Authentication:ApiKeys:1:ExpiresAt", "2020-01-01T00:00:00Z"));
         Factory.UseKestrel();
         Factory.StartServer();
         Client = Factory.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri(ServiceUrl) });

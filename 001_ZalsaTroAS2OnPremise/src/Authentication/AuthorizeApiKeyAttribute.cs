@@ -100,9 +100,11 @@ namespace ZalsaTro.AS2.OnPremise.Authentication
             {
                 var key = apiKeyConfig["Key"];
                 var enabled = apiKeyConfig["Enabled"];
+                var expiresAt = apiKeyConfig.GetValue<DateTime?>("ExpiresAt");
                 
-                // Default to enabled if not specified, but respect explicit enabled flags
-                var isEnabled = string.IsNullOrEmpty(enabled) || bool.Parse(enabled);
+                // Default to enabled if not specified, but respect explicit enabled flags; a key
+                // past its ExpiresAt is not enabled
+                var isEnabled = (string.IsNullOrEmpty(enabled) || bool.Parse(enabled)) && !(expiresAt <= DateTime.Now);
                 
                 if (!string.IsNullOrEmpty(key) && isEnabled)
                 {
