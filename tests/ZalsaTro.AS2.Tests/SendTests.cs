@@ -43,9 +43,9 @@ public class SendTests(ServiceFixture service)
 
     /// <summary>
     /// A partner that hands the message on to the service's own receiver, then changes the MDN
-    /// that comes back, as a faulty line or partner would.
+    /// that comes back, as a faulty line or partner would. The headers it gets go into received.
     /// </summary>
-    private static async Task<WebApplication> StartTamperingPartner(string search, string replacement)
+    private static async Task<WebApplication> StartTamperingPartner(string search, string replacement, Dictionary<string, string>? received = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -56,6 +56,7 @@ public class SendTests(ServiceFixture service)
             var relay = new HttpRequestMessage(HttpMethod.Post, ReceiveUrl) { Content = new StreamContent(context.Request.Body) };
             foreach (var header in context.Request.Headers)
             {
+                received?.Add(header.Key, header.Value.ToString());
                 if (!relay.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray()))
                 {
                     relay.Content.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
@@ -86,6 +87,23 @@ public class SendTests(ServiceFixture service)
         Assert.Equal(signatureValid, response.Headers.GetValues("mdn-signature-valid").Single());
     }
 
+    [Fact]
+    public async Task AsyncMdnIsAskedForAndPostedToTheGivenUrl()
+    {
+        var received = new Dictionary<string, string>();
+        await using var partner = await StartTamperingPartner("\0", "", received);
+        var messageId = Guid.NewGuid().ToString("N");
+
+        using var response = await Send("UNB+UNOC:3+ASYNC'", ("X-API-Key", ServiceFixture.ApiKey), ("uri", partner.Urls.Single()), ("from", "PARTNER-A"),
+            ("to", "PARTNER-B"), ("messageId", messageId), ("signingAlgorithm", "sha256"), ("asyncMdn", ServiceFixture.ServiceUrl + "/api/AsyncMdnReceive"));
+
+        Assert.Equal("Message received, async MDN sent", await response.Content.ReadAsStringAsync());
+        Assert.Equal("PARTNER-A", received["Disposition-Notification-To"]);
+        Assert.Equal(ServiceFixture.ServiceUrl + "/api/AsyncMdnReceive", received["Receipt-Delivery-Option"]);
+        Assert.Contains("Disposition: automatic-action/MDN-sent-automatically; processed",
+            File.ReadAllText(Assert.Single(service.StoredFiles("AsyncMdn"), f => f.Contains(messageId))));
+    }
+
     [Theory]
     [InlineData(null, HttpStatusCode.Unauthorized, "API key is required")]
     [InlineData("wrong-key", HttpStatusCode.Unauthorized, "Invalid API key")]
@@ -105,6 +123,7 @@ public class SendTests(ServiceFixture service)
     [InlineData("from", "The given header was not found: from")]
     [InlineData("to", "The given header was not found: to")]
     [InlineData("encryptionAlgorithm", "Unknown encryption algorithm DES. Use AES256, 3DES or RC2.")]
+    [InlineData("encryptionAlgorithm without recipientCertName", "The given header was not found: recipientCertName")]
     [InlineData("recipientCertName", "Failed to load recipient certificate: Public certificate 'CN=nobody' not found.")]
     public async Task MissingHeaderOrUnknownAlgorithmOrCertificateAnswers400(string header, string error)
     {
@@ -112,6 +131,7 @@ public class SendTests(ServiceFixture service)
         headers = header switch
         {
             "encryptionAlgorithm" => [.. headers, ("encryptionAlgorithm", "DES")],
+            "encryptionAlgorithm without recipientCertName" => [.. headers, ("encryptionAlgorithm", "AES256")],
             "recipientCertName" => [.. headers, ("recipientCertName", "CN=nobody")],
             _ => headers.Where(h => h.Name != header).ToArray(),
         };

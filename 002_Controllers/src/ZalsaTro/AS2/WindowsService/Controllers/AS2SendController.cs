@@ -149,6 +149,10 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                     {
                         return BadRequest($"Unknown encryption algorithm {encryptionAlgorithmOid}. Use AES256, 3DES or RC2.");
                     }
+                    if (encryptionAlgorithmOid != null && recipientCert == null)
+                    {
+                        return BadRequest("The given header was not found: recipientCertName");
+                    }
                 }
 
                 // Setup MDN signing
@@ -256,6 +260,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                 if (!string.IsNullOrEmpty(asyncMdn))
                 {
                     request.Headers.Add("Receipt-Delivery-Option", asyncMdn);
+                    request.Headers.Add("Disposition-Notification-To", from);
                 }
                 else
                 {
