@@ -3,8 +3,10 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZalsaTro.AS2.OnPremise.Crypto;
+using ZalsaTro.AS2.OnPremise.Services;
 using ZalsaTro.AS2.OnPremise.Utils;
 
 namespace ZalsaTro.AS2.Tests;
@@ -122,5 +124,27 @@ public class ReceiveTests(ServiceFixture service)
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("Disposition: processed", File.ReadAllText(Assert.Single(service.StoredFiles("AsyncMdn"), f => f.Contains(messageId))));
+    }
+
+    [Fact]
+    public async Task AsyncMdnThatCannotBeStoredAnswers500WithoutTheErrorsDetails()
+    {
+        // The storage service makes its folders when it is first made
+        service.Factory.Services.GetRequiredService<IStorageService>();
+        var folder = Path.Combine(service.StorageRoot, "AsyncMdn");
+        Directory.Move(folder, folder + ".off");
+        try
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/api/AsyncMdnReceive") { Content = new StringContent("Disposition: processed") };
+
+            using var response = await service.Client.SendAsync(request);
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("Error processing Async MDN", await response.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            Directory.Move(folder + ".off", folder);
+        }
     }
 }

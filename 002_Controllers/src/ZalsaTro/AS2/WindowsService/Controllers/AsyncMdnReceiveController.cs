@@ -50,7 +50,7 @@ public class AsyncMdnReceiveController : ControllerBase
         catch (Exception e)
         {
             _logger.LogError(e, "Error processing Async MDN");
-            return StatusCode(500, e.ToString());
+            return StatusCode(500, "Error processing Async MDN");
         }
     }
 
