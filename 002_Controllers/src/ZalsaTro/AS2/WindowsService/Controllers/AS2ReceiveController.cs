@@ -323,7 +323,7 @@ public class AS2ReceiveController : ControllerBase
                 _logger.LogInformation("Generating synchronous MDN");
 
                 // Add validation headers
-                Response.Headers.Append("mdn-mic-valid", "True");
+                Response.Headers.Append("mdn-mic-valid", signatureValid.ToString());
                 if (signatureValid)
                 {
                     Response.Headers.Append("mdn-signature-valid", "True");
