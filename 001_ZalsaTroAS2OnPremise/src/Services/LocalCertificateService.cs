@@ -195,7 +195,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
                 {
                     foreach (X509Certificate2 cert in store.Certificates)
                     {
-                        if (cert.FriendlyName?.Equals(friendlyName, StringComparison.OrdinalIgnoreCase) ?? false)
+                        if (!cert.Archived && (cert.FriendlyName?.Equals(friendlyName, StringComparison.OrdinalIgnoreCase) ?? false))
                         {
                             foundCert = cert;
                             break;
