@@ -159,7 +159,7 @@ namespace ZalsaTro.AS2.OnPremise.Services
         {
             foreach (var message in _startupMessages)
             {
-                if (message.StartsWith("WARNING") || message.StartsWith("ERROR"))
+                if (message.TrimStart().StartsWith("WARNING") || message.TrimStart().StartsWith("ERROR"))
                 {
                     logger.LogWarning(message);
                 }
