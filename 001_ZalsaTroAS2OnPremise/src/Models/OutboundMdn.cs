@@ -243,7 +243,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
         }
             try
             {
-                await httpClient.SendAsync(httpRequestMessage);
+                (await httpClient.SendAsync(httpRequestMessage)).EnsureSuccessStatusCode();
                 log.LogInformation("Sent async MDN to: {Url}", asyncMdnUrl);
             }
             catch (Exception ex)
