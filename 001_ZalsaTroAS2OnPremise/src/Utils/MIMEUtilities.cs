@@ -368,7 +368,7 @@ namespace ZalsaTro.AS2.OnPremise.Utils
             int content1Start = iPos[iPart1] + delimiterBytes.Length;
 
             // End of content (before second delimiter or end of body)
-            int content1End = (iPart2 >= iPos.Length) ? body.Length - 1 : iPos[iPart2];
+            int content1End = (iPart2 >= iPos.Length) ? body.Length : iPos[iPart2];
 
             int content1Length = content1End - content1Start;
 
