@@ -5,7 +5,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
 {
     public class AS2Request
     {
-        readonly string _defaultDate = System.DateTime.Now.ToString("ddd, dd MMM yyy HH':'mm':'ss 'GMT'", new System.Globalization.CultureInfo("en-US"));
+        readonly string _defaultDate = System.DateTime.UtcNow.ToString("ddd, dd MMM yyy HH':'mm':'ss 'GMT'", new System.Globalization.CultureInfo("en-US"));
         readonly Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public AS2Request()
