@@ -5,7 +5,6 @@ using ZalsaTro.AS2.OnPremise.Services;
 using ZalsaTro.AS2.OnPremise.Utils;
 using Microsoft.AspNetCore.Mvc;
 using System.Text;
-using CryptoSignerInfo = System.Security.Cryptography.Pkcs.SignerInfo;
 using CryptoSignerInfoCollection = System.Security.Cryptography.Pkcs.SignerInfoCollection;
 
 namespace ZalsaTro.AS2.WindowsService.Controllers;
@@ -40,14 +39,14 @@ public class AS2ReceiveController : ControllerBase
         try
         {
             // Read the raw request body
-            byte[] bm;
+            byte[] rawBody;
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 await Request.Body.CopyToAsync(memoryStream);
-                bm = memoryStream.ToArray();
+                rawBody = memoryStream.ToArray();
             }
 
-            if (bm.Length == 0)
+            if (rawBody.Length == 0)
             {
                 return BadRequest("Request body is empty");
             }
@@ -56,9 +55,9 @@ public class AS2ReceiveController : ControllerBase
             var as2Request = new AS2Request
             {
                 Method = "POST",
-                RawBody = bm,
+                RawBody = rawBody,
                 ContentType = Request.ContentType ?? "",
-                Body = Encoding.UTF8.GetString(bm)
+                Body = Encoding.UTF8.GetString(rawBody)
             };
 
             // Copy all headers
@@ -108,10 +107,10 @@ public class AS2ReceiveController : ControllerBase
 
             // Get Content-Type
             var contentTypeString = Request.ContentType ?? "";
-            var bic = Encoding.UTF8.GetBytes(contentTypeString);
+            var contentTypeBytes = Encoding.UTF8.GetBytes(contentTypeString);
 
             // Parse MIME message
-            var mimeMessage = new MimeMessage(bic, bm, _logger, receiverCertificateCollection);
+            var mimeMessage = new MimeMessage(contentTypeBytes, rawBody, _logger, receiverCertificateCollection);
 
             // Check for enveloped data (encrypted wrapper)
             if (mimeMessage.IsEncrypted && mimeMessage.MessageParts.Count > 0)
@@ -250,10 +249,10 @@ public class AS2ReceiveController : ControllerBase
             // Parse Disposition-Notification-Options
             if (!string.IsNullOrEmpty(as2Request.DispositionNotificationOptions))
             {
-                var dispsDirectives = as2Request.DispositionNotificationOptions;
-                _logger.LogInformation("Parsing Disposition-Notification-Options: {Options}", dispsDirectives);
+                var dispositionOptions = as2Request.DispositionNotificationOptions;
+                _logger.LogInformation("Parsing Disposition-Notification-Options: {Options}", dispositionOptions);
 
-                var parts = dispsDirectives.Split(';');
+                var parts = dispositionOptions.Split(';');
                 foreach (var part in parts)
                 {
                     var trimmedPart = part.Trim().ToUpper();
