@@ -141,15 +141,15 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                 }
 
                 // Setup encryption
-                string? encryptionAlgorithmOid = null;
+                string? encryptionAlgorithm = null;
                 if (Request.Headers.TryGetValue("encryptionAlgorithm", out var encryptionAlgoHeader))
                 {
-                    encryptionAlgorithmOid = encryptionAlgoHeader.FirstOrDefault()?.ToUpper();
-                    if (encryptionAlgorithmOid != null && encryptionAlgorithmOid != "AES256" && encryptionAlgorithmOid != "3DES" && encryptionAlgorithmOid != "RC2")
+                    encryptionAlgorithm = encryptionAlgoHeader.FirstOrDefault()?.ToUpper();
+                    if (encryptionAlgorithm != null && encryptionAlgorithm != EncryptionAlgo.AES256 && encryptionAlgorithm != EncryptionAlgo._3DES && encryptionAlgorithm != EncryptionAlgo.RC2)
                     {
-                        return BadRequest($"Unknown encryption algorithm {encryptionAlgorithmOid}. Use AES256, 3DES or RC2.");
+                        return BadRequest($"Unknown encryption algorithm {encryptionAlgorithm}. Use AES256, 3DES or RC2.");
                     }
-                    if (encryptionAlgorithmOid != null && recipientCert == null)
+                    if (encryptionAlgorithm != null && recipientCert == null)
                     {
                         return BadRequest("The given header was not found: recipientCertName");
                     }
@@ -179,7 +179,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
 
                 // The expected MIC is calculated once signed, over the same entity that was signed,
                 // which holds the compressed data when compression is on (RFC 5402, section 4)
-                var originalPayload = payload;
+                var micContent = payload;
                 string? expectedMic = null;
 
                 // Compression if requested
@@ -207,29 +207,28 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                 if (signing != null)
                 {
                     _logger.LogInformation("Signing message with {Algo}", signing.label);
-                    string? micAlgorithm = null;
-                    payload = MIMEUtilities.Sign(payload, signingCert, signing, _logger, out micAlgorithm);
-                    contentType = micAlgorithm;
-                    originalPayload = new MimeMessage(Encoding.UTF8.GetBytes(micAlgorithm), payload, _logger).MessageParts[0].MimeMessageBytes;
-                    expectedMic = Encryption.Hash(originalPayload, signing.supportedSignatureAlgo);
+                    payload = MIMEUtilities.Sign(payload, signingCert, signing, _logger, out var signedContentType);
+                    contentType = signedContentType;
+                    micContent = new MimeMessage(Encoding.UTF8.GetBytes(signedContentType), payload, _logger).MessageParts[0].MimeMessageBytes;
+                    expectedMic = Encryption.Hash(micContent, signing.supportedSignatureAlgo);
                     _logger.LogInformation("Expected MIC (calculated on the signed entity): {MIC} ({Algo})", expectedMic, signing.label);
                 }
 
                 // Encryption
-                if (!string.IsNullOrEmpty(encryptionAlgorithmOid) && recipientCert != null)
+                if (!string.IsNullOrEmpty(encryptionAlgorithm) && recipientCert != null)
                 {
-                    _logger.LogInformation("Encrypting message with {Algo}", encryptionAlgorithmOid);
+                    _logger.LogInformation("Encrypting message with {Algo}", encryptionAlgorithm);
                     
                     // Prepend Content-Type header inside encrypted data
                     // This allows the recipient to properly interpret the content after decryption
-                    var contentTypeHeader2 = Encoding.UTF8.GetBytes($"Content-Type: {contentType}\r\n\r\n");
-                    var dataToEncrypt = MIMEUtilities.ConcatBytes(contentTypeHeader2, payload);
+                    var envelopeContentTypeHeader = Encoding.UTF8.GetBytes($"Content-Type: {contentType}\r\n\r\n");
+                    var dataToEncrypt = MIMEUtilities.ConcatBytes(envelopeContentTypeHeader, payload);
                     
-                    var algoOid = encryptionAlgorithmOid switch
+                    var algoOid = encryptionAlgorithm switch
                     {
-                        "3DES" => "1.2.840.113549.3.7",
-                        "RC2" => "1.2.840.113549.3.2",
-                        "AES256" => "2.16.840.1.101.3.4.1.42",
+                        EncryptionAlgo._3DES => "1.2.840.113549.3.7",
+                        EncryptionAlgo.RC2 => "1.2.840.113549.3.2",
+                        EncryptionAlgo.AES256 => "2.16.840.1.101.3.4.1.42",
                         _ => "1.2.840.113549.3.7"
                     };
                     payload = Encryption.Encrypt(dataToEncrypt, recipientCert, algoOid);
@@ -288,8 +287,8 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                 var content = await response.Content.ReadAsStringAsync();
 
                 // Verify MDN if present
-                var mDNMICValid = false;
-                var mDNSignatureValid = false;
+                var mdnMicValid = false;
+                var mdnSignatureValid = false;
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -307,8 +306,8 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                             if (mdnMessage.IsMultipart && mdnMessage.MessageParts.Count >= 2 && mdnMessage.MessageParts[1].IsSignature)
                             {
                                 var mdnSignatureBytes = MIMEUtilities.GetSignatureBytes(mdnMessage.MessageParts[1], _logger);
-                                mDNSignatureValid = Encryption.CheckSignature(_certificateService.GetPublicCounterpartyCerts(), mdnSignatureBytes, mdnMessage.MessageParts[0].MimeMessageBytes) != null;
-                                _logger.LogInformation("MDN signature valid: {Valid}", mDNSignatureValid);
+                                mdnSignatureValid = Encryption.CheckSignature(_certificateService.GetPublicCounterpartyCerts(), mdnSignatureBytes, mdnMessage.MessageParts[0].MimeMessageBytes) != null;
+                                _logger.LogInformation("MDN signature valid: {Valid}", mdnSignatureValid);
                             }
 
                             var receivedMicValue = MIMEUtilities.GetValueFromHeader(mdnMessage.Content, "RECEIVED-CONTENT-MIC");
@@ -322,7 +321,7 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
 
                                 if (receivedMic.Equals(expectedMic, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    mDNMICValid = true;
+                                    mdnMicValid = true;
                                     _logger.LogInformation("MIC verification successful");
                                 }
                                 else
@@ -335,10 +334,10 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                                         var detectedAlgo = new DetectedSignatureAlgo(receivedAlgo, false);
                                         if (detectedAlgo.supportedSignatureAlgo != SupportedSignatureAlgo.NONE)
                                         {
-                                            var fallbackMic = Encryption.Hash(originalPayload, detectedAlgo.supportedSignatureAlgo);
+                                            var fallbackMic = Encryption.Hash(micContent, detectedAlgo.supportedSignatureAlgo);
                                             if (fallbackMic.Equals(receivedMic, StringComparison.OrdinalIgnoreCase))
                                             {
-                                                mDNMICValid = true;
+                                                mdnMicValid = true;
                                                 _logger.LogInformation("MIC verification successful (fallback)");
                                             }
                                         }
@@ -367,10 +366,10 @@ namespace ZalsaTro.AS2.WindowsService.Controllers
                     _logger.LogError("HTTP error: {StatusCode}", response.StatusCode);
                 }
 
-                Response.Headers.Append("mdn-mic-valid", mDNMICValid.ToString());
+                Response.Headers.Append("mdn-mic-valid", mdnMicValid.ToString());
                 if (signingMdn != null)
                 {
-                    Response.Headers.Append("mdn-signature-valid", mDNSignatureValid.ToString());
+                    Response.Headers.Append("mdn-signature-valid", mdnSignatureValid.ToString());
                 }
 
                 return Content(content, "text/plain");
