@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using ZalsaTro.AS2.OnPremise.Crypto;
 using ZalsaTro.AS2.OnPremise.Utils;
 using Microsoft.Extensions.Logging;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace ZalsaTro.AS2.OnPremise.Models
 {
@@ -35,7 +34,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
             response.Headers.Append("Message-Id", request.Request?.MessageId + "_mdn");
             response.Headers.Append("Connection", "close");
             response.Headers.Append("ediint-features", "multiple-attachments, CEM");
-            if (request .Request?.SignedReceiptMicAlgo?.supportedSignatureAlgo == SupportedSignatureAlgo.NONE || request.Request?.SignedReceiptMicAlgo == null)
+            if (request.Request?.SignedReceiptMicAlgo?.supportedSignatureAlgo == SupportedSignatureAlgo.NONE || request.Request?.SignedReceiptMicAlgo == null)
             {
                 log.LogInformation("No SignedReceiptMicAlgo header received, using fallback");
                 // If no MIC algorithm was specified, use the algorithm from the message signature (RFC 4130)
@@ -97,7 +96,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
                 mdnHeaders += $"Content-Type: multipart/report; report-type=disposition-notification; boundary=\"{reportBoundary}\"\r\n\r\n";
                 mdnHeaders += body;
 
-                string microContent = mdnHeaders;
+                string signedContent = mdnHeaders;
                 mdnHeaders = "--" + signedBoundary + "\r\n" + mdnHeaders;
                 mdnHeaders += "\r\n--" + signedBoundary + "\r\n";
                 mdnHeaders += "Content-Type: application/pkcs7-signature; name=smime.p7s; smime-type=signed-data\r\n";
@@ -105,7 +104,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
                 mdnHeaders += "Content-Disposition: attachment; filename=\"smime.p7s\"\r\n";
                 mdnHeaders += "Content-Description: S/MIME Cryptographic Signature\r\n\r\n";
 
-                string signature = Convert.ToBase64String(Encryption.Sign(Encoding.UTF8.GetBytes(microContent), receiverCertificate, request.Request.SignedReceiptMicAlgo.supportedSignatureAlgo));
+                string signature = Convert.ToBase64String(Encryption.Sign(Encoding.UTF8.GetBytes(signedContent), receiverCertificate, request.Request.SignedReceiptMicAlgo.supportedSignatureAlgo));
                 mdnHeaders += signature + "\r\n";
                 mdnHeaders += "--" + signedBoundary + "--\r\n";
 
@@ -149,7 +148,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
         httpRequestMessage.Headers.Add("Message-Id", request.Request?.MessageId + "_mdn");
         httpRequestMessage.Headers.Add("Connection", "close");
         httpRequestMessage.Headers.Add("ediint-features", "multiple-attachments, CEM");
-        if (request .Request?.SignedReceiptMicAlgo?.supportedSignatureAlgo == SupportedSignatureAlgo.NONE || request.Request?.SignedReceiptMicAlgo == null)
+        if (request.Request?.SignedReceiptMicAlgo?.supportedSignatureAlgo == SupportedSignatureAlgo.NONE || request.Request?.SignedReceiptMicAlgo == null)
         {
             log.LogInformation("No SignedReceiptMicAlgo header received, using fallback");
             // If no MIC algorithm was specified, use the algorithm from the message signature (RFC 4130)
@@ -211,7 +210,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
             mdnHeaders += $"Content-Type: multipart/report; report-type=disposition-notification; boundary=\"{reportBoundary}\"\r\n\r\n";
             mdnHeaders += body;
 
-            string microContent = mdnHeaders;
+            string signedContent = mdnHeaders;
             mdnHeaders = "--" + signedBoundary + "\r\n" + mdnHeaders;
             mdnHeaders += "\r\n--" + signedBoundary + "\r\n";
             mdnHeaders += "Content-Type: application/pkcs7-signature; name=smime.p7s; smime-type=signed-data\r\n";
@@ -219,7 +218,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
             mdnHeaders += "Content-Disposition: attachment; filename=\"smime.p7s\"\r\n";
             mdnHeaders += "Content-Description: S/MIME Cryptographic Signature\r\n\r\n";
 
-            string signature = Convert.ToBase64String(Encryption.Sign(Encoding.UTF8.GetBytes(microContent), receiverCertificate, request.Request.SignedReceiptMicAlgo.supportedSignatureAlgo));
+            string signature = Convert.ToBase64String(Encryption.Sign(Encoding.UTF8.GetBytes(signedContent), receiverCertificate, request.Request.SignedReceiptMicAlgo.supportedSignatureAlgo));
             mdnHeaders += signature + "\r\n";
             mdnHeaders += "--" + signedBoundary + "--\r\n";
 
@@ -261,7 +260,7 @@ namespace ZalsaTro.AS2.OnPremise.Models
             {
                 ret += "The EDI Interchange was successfully decrypted.\r\n";
             }
-            if (request .IsSigned && request.SignatureValid)
+            if (request.IsSigned && request.SignatureValid)
             {
                 ret += "The message integrity was verified.\r\n";
             }
