@@ -1,5 +1,3 @@
-using System.IO.Compression;
-
 namespace ZalsaTro.AS2.OnPremise.Crypto;
 
 /// <summary>

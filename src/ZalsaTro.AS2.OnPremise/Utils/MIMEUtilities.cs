@@ -2,7 +2,6 @@ using ZalsaTro.AS2.OnPremise.Crypto;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Encryption = ZalsaTro.AS2.OnPremise.Crypto.Encryption;
