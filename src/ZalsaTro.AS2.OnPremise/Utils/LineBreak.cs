@@ -7,8 +7,8 @@ namespace ZalsaTro.AS2.OnPremise.Utils
     /// </summary>
     public static class LineBreak
     {
-        public const string CR = "\r\n";
+        public const string CRLF = "\r\n";
 
-        public static readonly byte[] doubleLineBreakBytes = Encoding.ASCII.GetBytes(CR + CR);
+        public static readonly byte[] doubleLineBreakBytes = Encoding.ASCII.GetBytes(CRLF + CRLF);
     }
 }

@@ -15,8 +15,8 @@ namespace ZalsaTro.AS2.OnPremise.Utils
     public class MIMEUtilities
     {
         /// <summary>
-        /// Removes at most one LineBreak.CR pair from the start and one from the end, and keeps any
-        /// further breaks. Only the first two characters of LineBreak.CR are compared, each
+        /// Removes at most one LineBreak.CRLF pair from the start and one from the end, and keeps
+        /// any further breaks. Only the first two characters of LineBreak.CRLF are compared, each
         /// narrowed to a byte. Arrays shorter than two bytes come back unchanged.
         /// </summary>
         public static byte[] StripLineBreaks(byte[] mimeMessage)
@@ -24,7 +24,7 @@ namespace ZalsaTro.AS2.OnPremise.Utils
             //strip any leading line breaks
             if (mimeMessage.Length >= 2)
             {
-                if (mimeMessage[0] == (byte)LineBreak.CR[0] && mimeMessage[1] == (byte)LineBreak.CR[1])
+                if (mimeMessage[0] == (byte)LineBreak.CRLF[0] && mimeMessage[1] == (byte)LineBreak.CRLF[1])
                 {
                     mimeMessage = mimeMessage[2..];
                 }
@@ -35,7 +35,7 @@ namespace ZalsaTro.AS2.OnPremise.Utils
             {
                 // The second length check is needed because a two-byte input is already empty
                 // after the leading strip.
-                if (mimeMessage[^2] == (byte)LineBreak.CR[0] && mimeMessage[^1] == (byte)LineBreak.CR[1])
+                if (mimeMessage[^2] == (byte)LineBreak.CRLF[0] && mimeMessage[^1] == (byte)LineBreak.CRLF[1])
                 {
                     mimeMessage = mimeMessage[..^2];
                 }
@@ -53,7 +53,7 @@ namespace ZalsaTro.AS2.OnPremise.Utils
         {
             // Folded continuation lines are not joined, so a header spread over several lines
             // yields only the text on its first line.
-            string[] headerLines = mimeHeader.Split(LineBreak.CR, StringSplitOptions.None);
+            string[] headerLines = mimeHeader.Split(LineBreak.CRLF, StringSplitOptions.None);
 
             foreach (string headerLine in headerLines)
             {
@@ -191,26 +191,26 @@ namespace ZalsaTro.AS2.OnPremise.Utils
             // "Content-Type:" is used as is; anything else gets the prefix added.
             if (!sContentType.StartsWith("Content-Type:"))
             {
-                s = "Content-Type: " + sContentType + LineBreak.CR;
+                s = "Content-Type: " + sContentType + LineBreak.CRLF;
             }
             else
             {
-                s = sContentType + LineBreak.CR;
+                s = sContentType + LineBreak.CRLF;
             }
 
             if (!string.IsNullOrEmpty(sEncoding))
             {
-                s = s + "Content-Transfer-Encoding: " + sEncoding + LineBreak.CR;
+                s = s + "Content-Transfer-Encoding: " + sEncoding + LineBreak.CRLF;
             }
 
             if (!string.IsNullOrEmpty(sDisposition))
             {
-                s = s + "Content-Disposition: " + sDisposition + LineBreak.CR;
+                s = s + "Content-Disposition: " + sDisposition + LineBreak.CRLF;
             }
 
             // The blank line ends the header block, so the body can be appended directly after the
             // returned string.
-            s += LineBreak.CR;
+            s += LineBreak.CRLF;
             return s;
         }
 
@@ -237,8 +237,7 @@ namespace ZalsaTro.AS2.OnPremise.Utils
 
         public static byte[] CreateMessage(string contentType, string sEncoding, string sDisposition, params byte[][] abMessageParts)
         {
-            int iHeaderLength = 0;
-            return CreateMessage(contentType, sEncoding, sDisposition, out iHeaderLength, abMessageParts);
+            return CreateMessage(contentType, sEncoding, sDisposition, out _, abMessageParts);
         }
 
         /// <summary>
@@ -341,12 +340,12 @@ namespace ZalsaTro.AS2.OnPremise.Utils
         }
 
         /// <summary>
-        /// index1 is the zero-based occurrence of delimeter1 to start after. Returns null when the
-        /// delimiter is absent, when index1 is out of range, or when the slice would be empty.
+        /// index is the zero-based occurrence of delimiter to start after. Returns null when the
+        /// delimiter is absent, when index is out of range, or when the slice would be empty.
         /// </summary>
-        public static byte[] GetMessagePartBytes(byte[] body, string delimeter1, int index1)
+        public static byte[] GetMessagePartBytes(byte[] body, string delimiter, int index)
         {
-            byte[] delimiterBytes = Encoding.UTF8.GetBytes(delimeter1);
+            byte[] delimiterBytes = Encoding.UTF8.GetBytes(delimiter);
             int[] iPos = ByteArrayRocks.Locate(body, delimiterBytes);
 
             if (iPos.Length == 0)
@@ -354,8 +353,8 @@ namespace ZalsaTro.AS2.OnPremise.Utils
                 return null;
             }
 
-            int iPart1 = index1;
-            int iPart2 = (index1 + 1);
+            int iPart1 = index;
+            int iPart2 = (index + 1);
 
             // Check if our index exists in the positions array
             if (iPart1 >= iPos.Length)
@@ -364,21 +363,21 @@ namespace ZalsaTro.AS2.OnPremise.Utils
             }
 
             // Start of content after first delimiter
-            int content1Start = iPos[iPart1] + delimiterBytes.Length;
+            int contentStart = iPos[iPart1] + delimiterBytes.Length;
 
             // End of content (before second delimiter or end of body)
-            int content1End = (iPart2 >= iPos.Length) ? body.Length : iPos[iPart2];
+            int contentEnd = (iPart2 >= iPos.Length) ? body.Length : iPos[iPart2];
 
-            int content1Length = content1End - content1Start;
+            int contentLength = contentEnd - contentStart;
 
             // Make sure we have content
-            if (content1Length <= 0)
+            if (contentLength <= 0)
             {
                 return null;
             }
 
-            byte[] contentData = new byte[content1Length];
-            Buffer.BlockCopy(body, content1Start, contentData, 0, content1Length);
+            byte[] contentData = new byte[contentLength];
+            Buffer.BlockCopy(body, contentStart, contentData, 0, contentLength);
 
             return contentData;
         }
