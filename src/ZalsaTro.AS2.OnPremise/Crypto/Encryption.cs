@@ -134,8 +134,7 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
             envelopedCms.Encrypt(recipient);
 
             // Encode the message.
-            var pkcs7 = envelopedCms.Encode();
-            return pkcs7;
+            return envelopedCms.Encode();
         }
 
         /// <summary>
@@ -226,12 +225,12 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
             {
                 // detached = false: Decode takes the content from the signature blob, and
                 // CheckSigners then requires it to be signedBytes.
-                var signedCms1 = new SignedCms(signedContent, false);
-                signedCms1.Decode(signatureBytes);
+                var signedCms = new SignedCms(signedContent, false);
+                signedCms.Decode(signatureBytes);
                 // verifySignatureOnly = true checks the signature value only, not the certificate
                 // chain, validity dates or key usage; CheckSigners checks who signed.
-                signedCms1.CheckSignature(signerCert, true);
-                CheckSigners(signedCms1, signerCert, signedBytes);
+                signedCms.CheckSignature(signerCert, true);
+                CheckSigners(signedCms, signerCert, signedBytes);
                 return true;   // try success                
             }
 
@@ -242,10 +241,10 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
                 {
                     // The retry treats the signature as detached, so signedBytes becomes the
                     // content that is checked against it.
-                    var signedCms1 = new SignedCms(signedContent, true);
-                    signedCms1.Decode(signatureBytes);
-                    signedCms1.CheckSignature(signerCert, true);
-                    CheckSigners(signedCms1, signerCert, signedBytes);
+                    var signedCms = new SignedCms(signedContent, true);
+                    signedCms.Decode(signatureBytes);
+                    signedCms.CheckSignature(signerCert, true);
+                    CheckSigners(signedCms, signerCert, signedBytes);
                     return true;   // try success    
                 }
                 catch (Exception)
@@ -268,11 +267,11 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
             // try with detached = false first
             try
             {
-                var signedCms1 = new SignedCms(signedContent, false);
-                signedCms1.Decode(signatureBytes);
-                signedCms1.CheckSignature(certificateCollection, true);
-                CheckSigners(signedCms1, certificateCollection, signedBytes);
-                return signedCms1.SignerInfos;   // try success                
+                var signedCms = new SignedCms(signedContent, false);
+                signedCms.Decode(signatureBytes);
+                signedCms.CheckSignature(certificateCollection, true);
+                CheckSigners(signedCms, certificateCollection, signedBytes);
+                return signedCms.SignerInfos;   // try success                
             }
 
             // try with detached = true second
@@ -280,11 +279,11 @@ namespace ZalsaTro.AS2.OnPremise.Crypto
             {
                 try
                 {
-                    var signedCms1 = new SignedCms(signedContent, true);
-                    signedCms1.Decode(signatureBytes);
-                    signedCms1.CheckSignature(certificateCollection, true);
-                    CheckSigners(signedCms1, certificateCollection, signedBytes);
-                    return signedCms1.SignerInfos;  // try success    
+                    var signedCms = new SignedCms(signedContent, true);
+                    signedCms.Decode(signatureBytes);
+                    signedCms.CheckSignature(certificateCollection, true);
+                    CheckSigners(signedCms, certificateCollection, signedBytes);
+                    return signedCms.SignerInfos;  // try success    
                 }
                 catch (Exception)
                 {
